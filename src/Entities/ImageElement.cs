@@ -1,0 +1,60 @@
+/*
+ * Describes one stored interface element: its pixel template as a comma-separated string, its
+ * size, expected position and tolerance, with the parsed pixel grid cached on first use.
+ */
+using System;
+
+namespace NativeMethods.Entities
+{
+    public class ImageElement
+    {
+        private string bitmapString;
+        /// <summary>
+        /// Parsed grid built lazily by GetPixelArray and dropped whenever BitmapString is set, so
+        /// the next call reparses.
+        /// </summary>
+        private volatile int[][] pixelArray;
+
+        public ImageElement() { }
+
+        public string Type { get; set; }
+        public string Name { get; set; }
+        public int Width { get; set; }
+        public int Height { get; set; }
+        public int X { get; set; }
+        public int Y { get; set; }
+
+        public int Tolerance { get; set; }
+
+        public string[] SameIconAs { get; set; }
+
+        /// <summary>True when this element has a positive tolerance.</summary>
+        public bool IsAnchored() => Tolerance > 0;
+
+        public string BitmapString
+        {
+            get { return bitmapString; }
+            set
+            {
+                bitmapString = value;
+                pixelArray = null;
+            }
+        }
+
+        public int[][] GetPixelArray()
+        {
+            // One read of the volatile field, so the null test and the return use the same array
+            // even if a setter clears it meanwhile.
+            var pixelArray = this.pixelArray;
+            if (pixelArray != null)
+            {
+                return pixelArray;
+            }
+
+            pixelArray = ImageHelper.ParsePixelArray(this.bitmapString, this.Width, this.Height);
+            this.pixelArray = pixelArray;
+
+            return pixelArray;
+        }
+    }
+}
