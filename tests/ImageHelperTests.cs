@@ -97,6 +97,22 @@ namespace NativeMethods.Tests
         }
 
         [Fact]
+        public void ImageElementGetPixelArray_KeepsNoGridOfAStringReplacedWhileItWasParsed()
+        {
+            // A long tail makes the split slow, so the string is set again while the old one is parsed.
+            var element = new ImageElement { Width = 1, Height = 1, BitmapString = "1" + string.Concat(Enumerable.Repeat(",0", 4_000_000)) };
+            var started = new System.Threading.ManualResetEventSlim();
+            var parsing = System.Threading.Tasks.Task.Run(() => { started.Set(); element.GetPixelArray(); });
+            started.Wait();
+            System.Threading.Thread.Sleep(20);
+
+            element.BitmapString = "2";
+            parsing.Wait();
+
+            Assert.Equal(2, element.GetPixelArray()[0][0]);
+        }
+
+        [Fact]
         public void FindBitmap_Bitmaps_FindsAnExactCopy()
         {
             var screen = Screen(8, 6);

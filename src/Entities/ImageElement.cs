@@ -14,6 +14,7 @@ namespace NativeMethods.Entities
         /// the next call reparses.
         /// </summary>
         private volatile int[][] pixelArray;
+        private readonly object pixelArrayLock = new object();
 
         public ImageElement() { }
 
@@ -36,8 +37,11 @@ namespace NativeMethods.Entities
             get { return bitmapString; }
             set
             {
-                bitmapString = value;
-                pixelArray = null;
+                lock (pixelArrayLock)
+                {
+                    bitmapString = value;
+                    pixelArray = null;
+                }
             }
         }
 
@@ -51,8 +55,12 @@ namespace NativeMethods.Entities
                 return pixelArray;
             }
 
-            pixelArray = ImageHelper.ParsePixelArray(this.bitmapString, this.Width, this.Height);
-            this.pixelArray = pixelArray;
+            // Parse and store under the setter's lock, so a grid of a replaced string is never kept.
+            lock (pixelArrayLock)
+            {
+                pixelArray = ImageHelper.ParsePixelArray(this.bitmapString, this.Width, this.Height);
+                this.pixelArray = pixelArray;
+            }
 
             return pixelArray;
         }
