@@ -458,7 +458,7 @@ namespace NativeMethods
         {
             // Row i, column j is entry i·width + j, so with width 3, row 1 column 2 is entry 5.
             // The string must hold at least width·height entries; extra entries are ignored.
-            var messages = bitmapString.Split(',');
+            var entries = bitmapString.Split(',');
             var twoDBitmap = new int[height][];
 
             for (var i = 0; i < height; i++)
@@ -468,7 +468,7 @@ namespace NativeMethods
 
                 for (var j = 0; j < width; j++)
                 {
-                    twoDBitmap[i][j] = int.Parse(messages[j + lowerBound], CultureInfo.InvariantCulture);
+                    twoDBitmap[i][j] = int.Parse(entries[j + lowerBound], CultureInfo.InvariantCulture);
                 }
             }
 
@@ -482,9 +482,9 @@ namespace NativeMethods
         /// </summary>
         public static int[][] CreatePixelArray(string needle)
         {
-            var messages = needle.Split(',').ToList();
-            var width = Convert.ToInt32(messages[0]);
-            var height = Convert.ToInt32(messages[1]);
+            var entries = needle.Split(',').ToList();
+            var width = Convert.ToInt32(entries[0]);
+            var height = Convert.ToInt32(entries[1]);
             var twoDBitmap = new int[height][];//rows
             int lowerBound;
 
@@ -493,8 +493,8 @@ namespace NativeMethods
                 twoDBitmap[i] = new int[width];
             }
 
-            messages.RemoveAt(0);
-            messages.RemoveAt(0);
+            entries.RemoveAt(0);
+            entries.RemoveAt(0);
 
             lowerBound = 0;
             for (var i = 0; i < height; i++)
@@ -503,7 +503,7 @@ namespace NativeMethods
 
                 for (var j = 0; j < width; j++)
                 {
-                    twoDBitmap[i][j] = Convert.ToInt32(messages[j + lowerBound]);
+                    twoDBitmap[i][j] = Convert.ToInt32(entries[j + lowerBound]);
                 }
             }
             return twoDBitmap;
@@ -516,7 +516,7 @@ namespace NativeMethods
         public static int[][] GetPixelArray(Bitmap bitmap)
         {
             var array = new int[bitmap.Height][];
-            var binaryPattern = bitmap.LockBits(
+            var bitmapData = bitmap.LockBits(
                 new Rectangle(0, 0, bitmap.Width, bitmap.Height),
                 ImageLockMode.ReadOnly,
                 PixelFormat.Format32bppArgb);
@@ -526,11 +526,11 @@ namespace NativeMethods
                 array[i] = new int[bitmap.Width];
                 // Stride is the byte distance between row starts; width ints are copied from each
                 // row start into a managed array.
-                Marshal.Copy(binaryPattern.Scan0 + i * binaryPattern.Stride, array[i], 0, array[i].Length);
+                Marshal.Copy(bitmapData.Scan0 + i * bitmapData.Stride, array[i], 0, array[i].Length);
             }
 
             // The arrays are independent copies, so they stay valid after the buffer is unlocked.
-            bitmap.UnlockBits(binaryPattern);
+            bitmap.UnlockBits(bitmapData);
 
             return array;
         }
@@ -568,9 +568,9 @@ namespace NativeMethods
 
             // Only the width and height header is read here, for the size check; CreatePixelArray
             // splits and parses the whole string again.
-            var messages = needle.Split(',').ToList();
-            var width = Convert.ToInt32(messages[0]);
-            var height = Convert.ToInt32(messages[1]);
+            var entries = needle.Split(',').ToList();
+            var width = Convert.ToInt32(entries[0]);
+            var height = Convert.ToInt32(entries[1]);
 
             if (haystack.Width < width || haystack.Height < height)
             {
