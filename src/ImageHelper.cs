@@ -486,7 +486,6 @@ namespace NativeMethods
             var width = Convert.ToInt32(entries[0]);
             var height = Convert.ToInt32(entries[1]);
             var twoDBitmap = new int[height][];//rows
-            int lowerBound;
 
             for (var i = 0; i < height; i++)
             {
@@ -496,10 +495,9 @@ namespace NativeMethods
             entries.RemoveAt(0);
             entries.RemoveAt(0);
 
-            lowerBound = 0;
             for (var i = 0; i < height; i++)
             {
-                lowerBound = width * i;
+                var lowerBound = width * i;
 
                 for (var j = 0; j < width; j++)
                 {
@@ -568,7 +566,7 @@ namespace NativeMethods
 
             // Only the width and height header is read here, for the size check; CreatePixelArray
             // splits and parses the whole string again.
-            var entries = needle.Split(',').ToList();
+            var entries = needle.Split(',');
             var width = Convert.ToInt32(entries[0]);
             var height = Convert.ToInt32(entries[1]);
 
