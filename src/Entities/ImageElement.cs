@@ -55,10 +55,11 @@ namespace NativeMethods.Entities
                 return pixelArray;
             }
 
-            // Parse and store under the setter's lock, so a grid of a replaced string is never kept.
+            // Parse and store under the setter's lock, so a grid of a replaced string is never kept;
+            // a caller that waited for the lock takes the grid the one before it stored.
             lock (pixelArrayLock)
             {
-                pixelArray = ImageHelper.ParsePixelArray(this.bitmapString, this.Width, this.Height);
+                pixelArray = this.pixelArray ?? ImageHelper.ParsePixelArray(this.bitmapString, this.Width, this.Height);
                 this.pixelArray = pixelArray;
             }
 
